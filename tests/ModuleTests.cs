@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using Stubs;
 using Xunit;
 
@@ -39,19 +40,19 @@ namespace Enterprise.Spotlight.Web.Source.Tests
         }
 
         [Fact]
-        public void PathOutsideTheStorageUrlPassesThrough()
+        public async Task PathOutsideTheStorageUrlPassesThrough()
         {
             var response = Get("/index.txt", null, null);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("open\n", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal("open\n", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
-        public void GrantedUserGetsTheFileUnderSettingsWithQuotesAndALaterKey()
+        public async Task GrantedUserGetsTheFileUnderSettingsWithQuotesAndALaterKey()
         {
             var response = Get("/assets/storage/a.txt", "192.0.2.1", SignIn.Cookie(Site, "7", out _));
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("guarded\n", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal("guarded\n", await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
@@ -106,7 +107,9 @@ namespace Enterprise.Spotlight.Web.Source.Tests
 
         private static void AssertDenied(string client, string cookie, string level, string message)
         {
-            Assert.Equal(HttpStatusCode.NotFound, Get("/assets/storage/a.txt", client, cookie).StatusCode);
+            var response = Get("/assets/storage/a.txt", client, cookie);
+            Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+            Assert.Empty(response.Content.ReadAsStringAsync().Result);
             Assert.Matches($@"{level} - [0-9/: ]+ : {client.Replace(".", "\\.")}\r?\n{message}\r?\n-+", Log(Site));
         }
 

@@ -246,6 +246,9 @@ namespace Enterprise.Spotlight.Web.Source.HttpModule
             }
 
             HttpContext.Current.Response.StatusCode = code;
+            // Mono may raise Response.End's ThreadAbortException again only after the handler
+            // returns, so the pipeline is stopped here too.
+            HttpContext.Current.ApplicationInstance.CompleteRequest();
             // Response.End throws ThreadAbortException, which the request handler swallows.
             HttpContext.Current.Response.End();
         }
