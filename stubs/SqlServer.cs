@@ -97,7 +97,7 @@ namespace Stubs
             int nameLength = reader.ReadUInt16();
             string name = nameLength == 0xFFFF ? null : Encoding.Unicode.GetString(reader.ReadBytes(nameLength * 2));
             reader.ReadUInt16();
-            if (name != Procedure && name != $"[{Procedure}]")
+            if (name != Procedure)
             {
                 WriteError(writer, $"Could not find stored procedure '{name}'.");
                 return;
