@@ -246,8 +246,8 @@ namespace Enterprise.Spotlight.Web.Source.HttpModule
             }
 
             HttpContext.Current.Response.StatusCode = code;
-            // Mono may raise Response.End's ThreadAbortException again only after the handler
-            // returns, so the pipeline is stopped here too.
+            // Under Mono the pipeline sometimes goes on after Response.End and sends the file's
+            // body with the status code; CompleteRequest stops it.
             HttpContext.Current.ApplicationInstance.CompleteRequest();
             // Response.End throws ThreadAbortException, which the request handler swallows.
             HttpContext.Current.Response.End();
