@@ -59,6 +59,9 @@ namespace Enterprise.Spotlight.Web.Source.Tests
         public void SessionFailuresGive404AndAnInformationBlock()
         {
             AssertDenied("192.0.2.2", null, "INFORMATION", "No session cookie for request '/assets/storage/a.txt'");
+            // The storage URL in other letter case is guarded too: a case-insensitive file system serves it.
+            Assert.Equal(HttpStatusCode.NotFound, Get("/Assets/Storage/a.txt", "192.0.2.10", null).StatusCode);
+            Assert.Contains("No session cookie for request '/Assets/Storage/a.txt'", Log(Site));
 
             string cookie = SignIn.Cookie(Site, "7", out _);
             string json = Encoding.UTF8.GetString(Convert.FromBase64String(Uri.UnescapeDataString(cookie)));

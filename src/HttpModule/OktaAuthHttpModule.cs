@@ -126,7 +126,7 @@ namespace Enterprise.Spotlight.Web.Source.HttpModule
             try
             {
                 if (!HttpContext.Current.Request.Path
-                    .StartsWith(this.GetSetting("STORAGE_URL", "/assets/storage/")))
+                    .StartsWith(this.GetSetting("STORAGE_URL", "/assets/storage/"), StringComparison.OrdinalIgnoreCase))
                 {
                     return;
                 }
@@ -231,7 +231,7 @@ namespace Enterprise.Spotlight.Web.Source.HttpModule
                         // Debug messages are logged only when APP_DEBUG is set; the setting has no
                         // fallback, so its absence ends the response with 500.
                         if (this.GetSetting<bool>("APP_DEBUG"))
-                            Trace.TraceInformation (message, type);
+                            Trace.TraceInformation (message);
                         break;
                     case TraceType.Warn:
                         Trace.TraceWarning (message);

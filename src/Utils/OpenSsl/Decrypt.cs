@@ -35,6 +35,8 @@ namespace Enterprise.Spotlight.Web.Source.Utils.OpenSsl
             string plaintext;
             ICryptoTransform decryptor = rijAlg.CreateDecryptor(rijAlg.Key, rijAlg.IV);
 
+            using (rijAlg)
+            using (decryptor)
             using (var memoryStream = new MemoryStream(cipherText))
             using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
             using (var streamReader = new StreamReader(cryptoStream))

@@ -10,7 +10,7 @@ namespace Enterprise.Spotlight.Web.Source.Utils.Serialization
     {
         public static string Encode(string text)
         {
-            return Encode(Encoding.ASCII.GetBytes(text));
+            return Encode(Encoding.UTF8.GetBytes(text));
         }
         public static string Encode(byte[] arg)
         {
