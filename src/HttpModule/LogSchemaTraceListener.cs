@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
-using System.Linq;
 using System.Text;
 using System.Web;
 
@@ -50,7 +49,7 @@ namespace Enterprise.Spotlight.Web.Source.HttpModule
         public override void TraceData(TraceEventCache eventCache, string source, TraceEventType eventType, int id, params object[] data)
         {
             // Null entries become empty lines rather than being skipped.
-            if (data == null || data.Count() == 0)
+            if (data == null || data.Length == 0)
                 return;
             var str = new StringBuilder();
             foreach (object o in data)

@@ -37,9 +37,9 @@ namespace Enterprise.Spotlight.Web.Source.HttpModule
             lock (_lock)
             {
                 bool exists = false;
-                foreach (var listener in Trace.Listeners)
+                foreach (TraceListener listener in Trace.Listeners)
                 {
-                    if (((TraceListener)listener).Name == OktaAuthHttpModule.TraceListenerName)
+                    if (listener.Name == OktaAuthHttpModule.TraceListenerName)
                     {
                         exists = true;
                         break;
@@ -117,7 +117,7 @@ namespace Enterprise.Spotlight.Web.Source.HttpModule
             }
 
             // Values are parsed invariantly, so "true" or "120" convert to bool or int.
-            return (T)System.ComponentModel.TypeDescriptor.GetConverter(typeof(T))
+            return (T)TypeDescriptor.GetConverter(typeof(T))
                 .ConvertFromInvariantString(this.EnvironmentSettings[key]);
         }
 

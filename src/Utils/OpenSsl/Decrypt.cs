@@ -20,9 +20,7 @@ namespace Enterprise.Spotlight.Web.Source.Utils.OpenSsl
             if (iv == null || iv.Length <= 0)
                 throw new ArgumentNullException("iv");
 
-            RijndaelManaged rijAlg = null;
-
-            rijAlg = new RijndaelManaged
+            var rijAlg = new RijndaelManaged
             {
                 Mode = CipherMode.CBC,
                 Padding = PaddingMode.None,

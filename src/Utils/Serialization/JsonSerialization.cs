@@ -61,7 +61,7 @@ namespace Enterprise.Spotlight.Web.Source.Utils.Serialization
             }
 
             // Empty or null input gives null instead of throwing.
-            return string.IsNullOrEmpty(json) == false
+            return !string.IsNullOrEmpty(json)
                 ? JsonConvert.DeserializeObject(json, type, DefaultSerializerSettings())
                 : null;
         }
