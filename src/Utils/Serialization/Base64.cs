@@ -12,11 +12,11 @@ namespace Enterprise.Spotlight.Web.Source.Utils.Serialization
         {
             return Encode(Encoding.UTF8.GetBytes(text));
         }
-        public static string Encode(byte[] arg)
+        public static string Encode(byte[] bytes)
         {
             // Strips '=' padding and swaps '+' and '/' for '-' and '_', so the output is not
             // accepted back by Decode.
-            return System.Convert.ToBase64String(arg).Split('=')[0].Replace('+', '-').Replace('/', '_');
+            return System.Convert.ToBase64String(bytes).Split('=')[0].Replace('+', '-').Replace('/', '_');
         }
         public static string Decode(string base64)
         {
