@@ -228,8 +228,8 @@ namespace Enterprise.Spotlight.Web.Source.HttpModule
                 switch (type)
                 {
                     case TraceType.Debug:
-                        // Debug messages are logged only when APP_DEBUG is set; the setting has no
-                        // fallback, so its absence ends the response with 500.
+                        // Debug messages are logged only when APP_DEBUG is true; a missing APP_DEBUG
+                        // reads as false.
                         if (this.GetSetting<bool>("APP_DEBUG"))
                             Trace.TraceInformation (message);
                         break;
