@@ -60,8 +60,7 @@ namespace Enterprise.Spotlight.Web.Source.Tests
         {
             AssertDenied("192.0.2.2", null, "INFORMATION", "No session cookie for request '/assets/storage/a.txt'");
             // The storage URL in other letter case is guarded too: a case-insensitive file system serves it.
-            Assert.Equal(HttpStatusCode.NotFound, Get("/Assets/Storage/a.txt", "192.0.2.10", null).StatusCode);
-            Assert.Contains("No session cookie for request '/Assets/Storage/a.txt'", Log(Site));
+            AssertDenied("192.0.2.10", null, "INFORMATION", "No session cookie for request '/Assets/Storage/a.txt'", "/Assets/Storage/a.txt");
 
             string cookie = SignIn.Cookie(Site, "7", out _);
             string json = Encoding.UTF8.GetString(Convert.FromBase64String(Uri.UnescapeDataString(cookie)));
@@ -108,9 +107,9 @@ namespace Enterprise.Spotlight.Web.Source.Tests
             Assert.DoesNotContain("192.0.2.9", Log(Other));
         }
 
-        private static void AssertDenied(string client, string cookie, string level, string message)
+        private static void AssertDenied(string client, string cookie, string level, string message, string path = "/assets/storage/a.txt")
         {
-            var response = Get("/assets/storage/a.txt", client, cookie);
+            var response = Get(path, client, cookie);
             Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
             Assert.Empty(response.Content.ReadAsStringAsync().Result);
             Assert.Matches($@"{level} - [0-9/: ]+ : {client.Replace(".", "\\.")}\r?\n{message}\r?\n-+", Log(Site));
